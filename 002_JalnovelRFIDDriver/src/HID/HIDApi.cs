@@ -1,0 +1,41 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Jalnovel.RFID.Driver.HID
+{
+    /// <summary>
+    /// PC/SC calls into winscard.dll. Return codes are the PC/SC status codes, 0 meaning success.
+    /// </summary>
+    public static class HIDApi
+    {
+        [DllImport("winscard.dll")]
+        public static extern uint SCardEstablishContext(uint dwScope, IntPtr pvReserved1, IntPtr pvReserved2, out IntPtr phContext);
+
+        [DllImport("winscard.dll")]
+        public static extern uint SCardReleaseContext(IntPtr hContext);
+
+        [DllImport("winscard.dll")]
+        public static extern uint SCardIsValidContext(IntPtr hContext);
+
+        [DllImport("winscard.dll", EntryPoint = "SCardListReadersA", CharSet = CharSet.Ansi)]
+        public static extern uint SCardListReaders(IntPtr hContext, byte[] mszGroups, byte[] mszReaders, ref uint pcchReaders);
+
+        [DllImport("winscard.dll", EntryPoint = "SCardConnectA", CharSet = CharSet.Ansi)]
+        public static extern uint SCardConnect(IntPtr hContext, string szReader, int dwShareMode, int dwPreferredProtocols, ref IntPtr phCard, ref IntPtr pdwActiveProtocol);
+
+        [DllImport("winscard.dll")]
+        public static extern uint SCardDisconnect(IntPtr hCard, int dwDisposition);
+
+        [DllImport("winscard.dll", EntryPoint = "SCardStatusA", CharSet = CharSet.Ansi)]
+        public static extern uint SCardStatus(IntPtr hCard, string szReaderName, ref int pcchReaderLen, ref int pdwState, ref int pdwProtocol, ref byte[] pbAtr, ref int pcbAtrLen);
+
+        [DllImport("winscard.dll", EntryPoint = "SCardGetStatusChangeA", CharSet = CharSet.Ansi)]
+        public static extern uint SCardGetStatusChange(IntPtr hContext, int dwTimeout, ref HIDConstants.SCARD_READERSTATE rgReaderStates, int cReaders);
+
+        [DllImport("winscard.dll")]
+        public static extern uint SCardTransmit(IntPtr hCard, ref HIDConstants.SCARD_IO_REQUEST pioSendPci, byte[] pbSendBuffer, int cbSendLength, ref HIDConstants.SCARD_IO_REQUEST pioRecvPci, byte[] pbRecvBuffer, ref int pcbRecvLength);
+
+        [DllImport("winscard.dll")]
+        public static extern uint SCardControl(IntPtr hCard, uint dwControlCode, byte[] lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, ref int nOutBufferSize, ref IntPtr lpBytesReturned);
+    }
+}
