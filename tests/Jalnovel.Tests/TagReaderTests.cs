@@ -1,13 +1,14 @@
 using System;
-using System.Linq;
 using System.Threading;
+using Jalnovel.Apps.ToolTagManager.Models;
+using Jalnovel.Apps.ToolTagManager.Utils;
 using Jalnovel.RFID.Driver;
 using Xunit;
 
 namespace Jalnovel.Tests
 {
     /// <summary>
-    /// The tool tag reader on stand-in ISO 15693 tags.
+    /// Tool and safe-zone records on stand-in ISO 15693 tags, through the tool tag reader.
     /// </summary>
     public class TagReaderTests
     {
@@ -16,19 +17,76 @@ namespace Jalnovel.Tests
             StandIn.PutOnReader("reader=" + StandIn.Reader5x21, "card=iso15693", "uid=" + uid, "atr=14");
         }
 
-        [Fact]
-        public void WritesATagAndReadsItBack()
+        private static ExtendedToolTag WriteAndReadBack(ExtendedToolTag tag)
         {
             PutTag("E004010012345678");
-            var data = Enumerable.Range(0, 112).Select(i => (byte)(i * 3)).ToArray();
+            Assert.True(new TagReaderContext().WriteTag(TagConvertor.ToByteArray(tag)).IsSuccess);
 
-            var result = new TagReaderContext().WriteTag(data);
-
-            Assert.True(result.IsSuccess);
             var reader = new TagReaderContext();
-            Assert.True(reader.TagDetected);
             Assert.Equal("E004010012345678", reader.TagUID);
-            Assert.Equal(data, reader.TagData);
+            var readBack = new ExtendedToolTag();
+            TagConvertor.PopulateTag(readBack, reader.TagData);
+            return readBack;
+        }
+
+        [Fact]
+        public void WritesAToolRecordAndReadsItBack()
+        {
+            var tool = new ExtendedToolTag
+            {
+                ToolId = "BB-001",
+                ToolDescription = "BREAKER 10KG",
+                ToolManufacturer = "KESTREL TOOLS",
+                ToolModel = "KB-1000",
+                Owner = "YARD 2",
+                Dose = 6.5f,
+                VibrationCorrectionFactor = 1.25f,
+                NoiseLevel = 98,
+                Weight = 10400,
+                CreatedDate = new DateTime(2026, 12, 14, 9, 30, 15),
+                NextService = new DateTime(2027, 6, 1),
+            };
+
+            var readBack = WriteAndReadBack(tool);
+
+            Assert.Equal("TAG", readBack.Sync);
+            Assert.Equal(TagTypeName.Tool, readBack.TagType);
+            Assert.Equal(tool.ToolId, readBack.ToolId);
+            Assert.Equal(tool.ToolDescription, readBack.ToolDescription);
+            Assert.Equal(tool.ToolManufacturer, readBack.ToolManufacturer);
+            Assert.Equal(tool.ToolModel, readBack.ToolModel);
+            Assert.Equal(tool.Owner, readBack.Owner);
+            Assert.Null(readBack.ServiceTech);
+            Assert.Equal(tool.Dose, readBack.Dose);
+            Assert.Equal(tool.VibrationCorrectionFactor, readBack.VibrationCorrectionFactor);
+            Assert.Equal(tool.NoiseLevel, readBack.NoiseLevel);
+            Assert.Equal(tool.Weight, readBack.Weight);
+            Assert.Equal(tool.CreatedDate, readBack.CreatedDate);
+            Assert.Equal(tool.LastServiced, readBack.LastServiced);
+            Assert.Equal(tool.NextService, readBack.NextService);
+        }
+
+        [Fact]
+        public void WritesASafeZoneRecordAndReadsItBack()
+        {
+            var zone = new ExtendedToolTag
+            {
+                TagType = TagTypeName.SafeZone,
+                ZoneType = SafeZoneTypeName.Enclosed,
+                Location = "Gate 4 North",
+                MinutesValid = 90,
+                Latitude = 53.4808f,
+                Longitude = -2.2426f,
+            };
+
+            var readBack = WriteAndReadBack(zone);
+
+            Assert.Equal(TagTypeName.SafeZone, readBack.TagType);
+            Assert.Equal(SafeZoneTypeName.Enclosed, readBack.ZoneType);
+            Assert.Equal(zone.Location, readBack.Location);
+            Assert.Equal(zone.MinutesValid, readBack.MinutesValid);
+            Assert.Equal(zone.Latitude, readBack.Latitude);
+            Assert.Equal(zone.Longitude, readBack.Longitude);
         }
 
         [Fact]

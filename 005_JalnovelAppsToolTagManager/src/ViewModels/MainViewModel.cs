@@ -242,7 +242,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 			var version = Assembly.GetEntryAssembly().GetName().Version;
 			var message = new MessageWindow("INFO",
 				$"Current version: {version.Major}.{version.Minor} build {version.Build}", string.Empty,
-				MessageType.Info);
+				MessageType.Information);
 			message.Show();
 		}
 

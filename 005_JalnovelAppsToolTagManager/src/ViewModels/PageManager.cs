@@ -1,5 +1,4 @@
 using Jalnovel.Apps.ToolTagManager.Pages;
-using Jalnovel.WPF.Core.Interfaces;
 using Jalnovel.WPF.Core.ViewModels;
 using Jalnovel.WPF.Resources.Controls;
 using System.Windows.Controls;

@@ -918,11 +918,11 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         /// </summary>
         private void UpdateTagStatus()
         {
-            // Healthy means a tag is detected; Warning means no tag.
-            this.TagStatus = _tagManager.TagDetected ? StatusBoxStatusName.Healthy : StatusBoxStatusName.Warning;
+            // Positive means a tag is detected; Negative means no tag.
+            this.TagStatus = _tagManager.TagDetected ? StatusBoxStatusName.Positive : StatusBoxStatusName.Negative;
             if (CardStatusBox != null)
             {
-                CardStatusBox.Status = _tagManager.TagDetected ? StatusBoxStatusName.Healthy : StatusBoxStatusName.Warning;
+                CardStatusBox.Status = _tagManager.TagDetected ? StatusBoxStatusName.Positive : StatusBoxStatusName.Negative;
             }
 
             if (this._tagManager.TagDetected)

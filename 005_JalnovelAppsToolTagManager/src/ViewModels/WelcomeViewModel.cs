@@ -291,8 +291,8 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         /// </summary>
         private void UpdateReaderStatus()
         {
-            ReaderStatus = this.tagManager.ReaderDetected ? StatusBoxStatusName.Detected : StatusBoxStatusName.NotDetected;
-            TagStatus = this.tagManager.TagDetected ? StatusBoxStatusName.Detected : StatusBoxStatusName.NotDetected;
+            ReaderStatus = this.tagManager.ReaderDetected ? StatusBoxStatusName.Positive : StatusBoxStatusName.Negative;
+            TagStatus = this.tagManager.TagDetected ? StatusBoxStatusName.Positive : StatusBoxStatusName.Negative;
         }
 
         /// <summary>

@@ -98,7 +98,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         /// <summary>
         /// The tag status
         /// </summary>
-        private StatusBoxStatusName tagStatus = StatusBoxStatusName.Unknown;
+        private StatusBoxStatusName tagStatus = StatusBoxStatusName.Default;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="WriteTagsViewModel"/> class.
@@ -132,7 +132,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
             this.resellerListSelectedItem = this.apiManager.ResellerSelectList.SingleOrDefault(r => r.ResellerId == apiManager.ResellerID);
             this.customerListSelectedItem = this.apiManager.CustomerSelectList.SingleOrDefault(c => c.CustomerId == apiManager.CustomerID);
 
-            // Sets TagStatus from Unknown to the real state before any card event.
+            // Sets TagStatus from Default to the real state before any card event.
             this.UpdateTagStatus();
         }
 
@@ -811,7 +811,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         /// </summary>
         private void UpdateTagStatus()
         {
-            TagStatus = this.tagManager.TagDetected ? StatusBoxStatusName.Detected : StatusBoxStatusName.NotDetected;
+            TagStatus = this.tagManager.TagDetected ? StatusBoxStatusName.Positive : StatusBoxStatusName.Negative;
         }
 
         /// <summary>
