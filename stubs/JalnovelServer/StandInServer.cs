@@ -157,7 +157,10 @@ namespace JalnovelServer
             }
 
             var form = HttpUtility.ParseQueryString(body);
-            var clientId = form["client_id"] ?? "client";
+            var basic = context.Request.Headers["Authorization"] ?? string.Empty;
+            var clientId = form["client_id"] ?? (basic.StartsWith("Basic ")
+                ? Uri.UnescapeDataString(Encoding.UTF8.GetString(Convert.FromBase64String(basic.Substring(6))).Split(':')[0])
+                : string.Empty);
             JObject grant;
             string user;
             if (form["grant_type"] == "authorization_code" && this.codes.TryRemove(form["code"] ?? string.Empty, out grant))

@@ -324,7 +324,7 @@ DWORD SCardDisconnect(intptr_t cardHandle, DWORD disposition)
     return cardHandle == 0x100 ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
 }
 
-DWORD SCardStatusA(intptr_t cardHandle, const char *readerName, int32_t *readerLength, int32_t *state, int32_t *protocol, uint8_t **atr, int32_t *atrLength)
+DWORD SCardStatusA(intptr_t cardHandle, const char *readerName, int32_t *readerLength, int32_t *state, int32_t *protocol, uint8_t *atr, int32_t *atrLength)
 {
     pthread_mutex_lock(&lock);
     load();
@@ -334,7 +334,10 @@ DWORD SCardStatusA(intptr_t cardHandle, const char *readerName, int32_t *readerL
         *readerLength = (int32_t)strlen(reader) + 1;
         *state = 6;
         *protocol = 2;
-        *atrLength = 20;
+        uint8_t cardAtr[20];
+        DWORD length = build_atr(cardAtr);
+        memcpy(atr, cardAtr, *atrLength < (int32_t)length ? (size_t)*atrLength : length);
+        *atrLength = (int32_t)length;
     }
     pthread_mutex_unlock(&lock);
     return result;

@@ -46,6 +46,7 @@ namespace Jalnovel.Tests
             using (new CardReaderTransaction(context))
             {
                 Assert.Equal("04A1B2C3", context.CardUID);
+                Assert.True(context.GetCardStatus().IsSuccess);
                 var data = new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 };
 
                 Assert.True(context.WriteBlock(8, data, 0).IsSuccess);

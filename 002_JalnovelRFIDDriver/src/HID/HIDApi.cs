@@ -26,8 +26,16 @@ namespace Jalnovel.RFID.Driver.HID
         [DllImport("winscard.dll")]
         public static extern uint SCardDisconnect(IntPtr hCard, int dwDisposition);
 
-        [DllImport("winscard.dll", EntryPoint = "SCardStatusA", CharSet = CharSet.Ansi)]
-        public static extern uint SCardStatus(IntPtr hCard, string szReaderName, ref int pcchReaderLen, ref int pdwState, ref int pdwProtocol, ref byte[] pbAtr, ref int pcbAtrLen);
+        /// <summary>
+        /// The ATR buffer goes to winscard as the array itself, which the reference would not give.
+        /// </summary>
+        public static uint SCardStatus(IntPtr hCard, string szReaderName, ref int pcchReaderLen, ref int pdwState, ref int pdwProtocol, ref byte[] pbAtr, ref int pcbAtrLen)
+        {
+            return SCardStatusA(hCard, szReaderName, ref pcchReaderLen, ref pdwState, ref pdwProtocol, pbAtr, ref pcbAtrLen);
+        }
+
+        [DllImport("winscard.dll", CharSet = CharSet.Ansi)]
+        private static extern uint SCardStatusA(IntPtr hCard, string szReaderName, ref int pcchReaderLen, ref int pdwState, ref int pdwProtocol, byte[] pbAtr, ref int pcbAtrLen);
 
         [DllImport("winscard.dll", EntryPoint = "SCardGetStatusChangeA", CharSet = CharSet.Ansi)]
         public static extern uint SCardGetStatusChange(IntPtr hContext, int dwTimeout, ref HIDConstants.SCARD_READERSTATE rgReaderStates, int cReaders);

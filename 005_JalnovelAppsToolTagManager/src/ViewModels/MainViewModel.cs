@@ -302,6 +302,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 				{
 					var message =
 						$"Access token will expire at {Identity.UserAccessToken.Expires.ToString("dd/MM/yyyy HH:mm:ss")}";
+					ShowTokenInfo(message);
 				}
 				else if (Identity.UserAccessToken.Expires <= DateTime.Now)
 				{
@@ -316,6 +317,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 			{
 				var message =
 					$"Access token expires in {(int)(Identity.UserAccessToken.Expires - DateTime.Now).TotalSeconds} seconds";
+				ShowTokenInfo(message);
 			}
 		}
 
