@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Jalnovel.RFID.Driver;
 using Jalnovel.RFID.Driver.Models;
 using Xunit;
@@ -13,20 +14,12 @@ namespace Jalnovel.Tests
         private static CardTypeName DetectType(params string[] blocks)
         {
             var lines = new[] { "reader=" + StandIn.Reader5x21, "card=mifare1k", "uid=04A1B2C3", "atr=01" };
-            StandIn.PutOnReader(Concat(lines, blocks));
+            StandIn.PutOnReader(lines.Concat(blocks).ToArray());
             var context = new CardReaderContext(false);
             using (new CardReaderTransaction(context))
             {
                 return context.CardType;
             }
-        }
-
-        private static string[] Concat(string[] first, string[] second)
-        {
-            var all = new string[first.Length + second.Length];
-            first.CopyTo(all, 0);
-            second.CopyTo(all, first.Length);
-            return all;
         }
 
         [Fact]
