@@ -27,6 +27,7 @@ namespace Jalnovel.Apps.ToolTagManager
 
             var mainViewModel = Container.GetInstance<IMainViewModel>();
             var mainWindow = new MainWindow { DataContext = mainViewModel };
+            this.MainWindow = mainWindow;
             mainWindow.Loaded += (sender, args) => mainViewModel.OnLoaded();
             mainWindow.Show();
         }

@@ -2,6 +2,7 @@
 // the Tool Tag Manager uses. The reading is ExcelDataReader's.
 using System;
 using System.Data;
+using System.Linq;
 
 namespace ExcelDataReader
 {
@@ -76,6 +77,13 @@ namespace ExcelDataReader
                     }
 
                     first = false;
+                }
+
+                // Rows at the end of the sheet that hold no value, such as formatted empty rows, are
+                // dropped; empty rows between others stay.
+                while (table.Rows.Count > 0 && table.Rows[table.Rows.Count - 1].ItemArray.All(Convert.IsDBNull))
+                {
+                    table.Rows.RemoveAt(table.Rows.Count - 1);
                 }
 
                 dataSet.Tables.Add(table);

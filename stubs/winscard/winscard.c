@@ -534,7 +534,7 @@ DWORD SCardTransmit(intptr_t cardHandle, IO_REQUEST *sendPci, const uint8_t *sen
 }
 
 /* Only the 5x21's mode switch (interface 0x04): it resets the card. */
-DWORD SCardControl(intptr_t cardHandle, DWORD controlCode, const uint8_t *in, int32_t inLength, uint8_t *out, int32_t *outLength, intptr_t *bytesReturned)
+DWORD SCardControl(intptr_t cardHandle, DWORD controlCode, const uint8_t *in, int32_t inLength, uint8_t *out, int32_t outLength, intptr_t *bytesReturned)
 {
     pthread_mutex_lock(&lock);
     load();

@@ -88,12 +88,13 @@ namespace Jalnovel.Tests
         public void FiltersTheToolsByText()
         {
             var apiManager = CreateApiManager(new List<string>());
-            apiManager.AddLocallyLoadedTool(new ExtendedToolTag { ToolId = "T-1", ToolDescription = "Breaker", ToolManufacturer = "Kestrel Tools", ToolModel = "KB-1" });
+            apiManager.AddLocallyLoadedTool(new ExtendedToolTag { ToolId = "T-1", ToolDescription = "Breaker", ToolManufacturer = "Kestrel Tools", ToolModel = "KB-1", VibrationCorrectionFactor = 1.15f });
             apiManager.AddLocallyLoadedTool(new ExtendedToolTag { ToolId = "T-2", ToolDescription = "Grinder", ToolManufacturer = "Borewell", ToolModel = "AG-2" });
             apiManager.AddLocallyLoadedTool(new ExtendedToolTag { ToolId = "KS-3", ToolDescription = "Saw", ToolManufacturer = "Ironstone", ToolModel = "RS-3" });
 
             apiManager.PopulateFilteredToolList("k");
             Assert.Equal(new[] { "T-1", "KS-3" }, apiManager.ToolList.Select(t => t.ToolId));
+            Assert.Equal(1.15f, apiManager.ToolList[0].VibrationCorrectionFactor);
 
             apiManager.PopulateFilteredToolList();
             Assert.Equal(3, apiManager.ToolList.Count);

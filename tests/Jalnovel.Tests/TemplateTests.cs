@@ -40,14 +40,15 @@ namespace Jalnovel.Tests
         }
 
         [Fact]
-        public void AFilledInTemplateGivesItsTools()
+        public void AFilledInTemplateGivesItsToolsWithoutTheEmptyRowsBelowThem()
         {
             var table = ReadAsProcessSpreadsheetDoes("Data/Tools.xls");
 
-            Assert.Equal(2, table.Rows.Count);
+            Assert.Equal(3, table.Rows.Count);
             Assert.Equal("Hammer Drill", table.Rows[0]["Tool Description"]);
             Assert.Equal(7.5, table.Rows[0]["Vibration Level m/s²"]);
-            Assert.True(table.Rows[1].IsNull("Weight (g)"));
+            Assert.True(table.Rows[1].IsNull("Tool ID"));
+            Assert.True(table.Rows[2].IsNull("Weight (g)"));
         }
     }
 }

@@ -43,7 +43,15 @@ namespace Jalnovel.RFID.Driver.HID
         [DllImport("winscard.dll")]
         public static extern uint SCardTransmit(IntPtr hCard, ref HIDConstants.SCARD_IO_REQUEST pioSendPci, byte[] pbSendBuffer, int cbSendLength, ref HIDConstants.SCARD_IO_REQUEST pioRecvPci, byte[] pbRecvBuffer, ref int pcbRecvLength);
 
+        /// <summary>
+        /// The out-buffer size goes to winscard by value, which the reference would not give.
+        /// </summary>
+        public static uint SCardControl(IntPtr hCard, uint dwControlCode, byte[] lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, ref int nOutBufferSize, ref IntPtr lpBytesReturned)
+        {
+            return SCardControl(hCard, dwControlCode, lpInBuffer, nInBufferSize, lpOutBuffer, nOutBufferSize, ref lpBytesReturned);
+        }
+
         [DllImport("winscard.dll")]
-        public static extern uint SCardControl(IntPtr hCard, uint dwControlCode, byte[] lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, ref int nOutBufferSize, ref IntPtr lpBytesReturned);
+        private static extern uint SCardControl(IntPtr hCard, uint dwControlCode, byte[] lpInBuffer, int nInBufferSize, byte[] lpOutBuffer, int nOutBufferSize, ref IntPtr lpBytesReturned);
     }
 }

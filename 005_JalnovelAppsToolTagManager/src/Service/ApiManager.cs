@@ -443,6 +443,7 @@ namespace Jalnovel.Apps.ToolTagManager.Service
                     Model = tool.ToolModel,
                     SoundPressure = tool.NoiseLevel,
                     VibrationLevel = tool.Dose,
+                    VibrationCorrectionFactor = tool.VibrationCorrectionFactor,
                     Weight = tool.Weight,
                 });
         }
