@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Jalnovel.Apps.ToolTagManager.Models;
+using Jalnovel.WPF.Core.Validation;
 using Xunit;
 
 namespace Jalnovel.Tests
@@ -9,6 +12,14 @@ namespace Jalnovel.Tests
     /// </summary>
     public class ExtendedToolTagTests
     {
+        private class Order
+        {
+            public int? Kind { get; set; }
+
+            [RequiredIf("Kind", 1)]
+            public string Name { get; set; }
+        }
+
         private static string[] InvalidMembers(ExtendedToolTag tag)
         {
             tag.Validate();
@@ -24,6 +35,13 @@ namespace Jalnovel.Tests
             var zone = new ExtendedToolTag { TagType = TagTypeName.SafeZone, Location = "Gate 4" };
             Assert.Empty(InvalidMembers(zone));
             Assert.False(zone.HasErrors);
+
+            // A condition on a property that is not set is not met, so the field stays optional.
+            var results = new List<ValidationResult>();
+            var order = new Order();
+            Assert.True(Validator.TryValidateObject(order, new ValidationContext(order), results, true));
+            order.Kind = 1;
+            Assert.False(Validator.TryValidateObject(order, new ValidationContext(order), results, true));
         }
 
         [Fact]

@@ -20,8 +20,8 @@ namespace Jalnovel.WPF.Core.Validation
             var type = instance.GetType();
 
             // Both sides are compared as strings, so an enum property matches either its enum
-            // value or its name. A missing property or a null value throws here.
-            if (type.GetProperty(PropertyName).GetValue(instance, null).ToString() == DesiredValue.ToString())
+            // value or its name. A missing property throws here; a null value never matches.
+            if (type.GetProperty(PropertyName).GetValue(instance, null)?.ToString() == DesiredValue.ToString())
                 return base.IsValid(value, context);
 
             // When the other property does not hold the desired value, the field is optional.
