@@ -36,7 +36,7 @@ namespace Jalnovel.WPF.Resources.Controls
         {
             InitializeComponent();
             ChangeStatusBoxType(boxType);
-            ChangeStatus(statusName);
+            Status = statusName;
         }
 
         //StatusBoxType Property
@@ -90,9 +90,8 @@ namespace Jalnovel.WPF.Resources.Controls
             }
             set
             {
-                // Setting the property raises OnStatusPropertyChanged, which sets Status again
-                // with the same value. That second SetValue does not change the value, so no
-                // further callback fires and the recursion stops.
+                // Setting a new value also raises OnStatusPropertyChanged, which shows the same
+                // icon again.
                 ChangeStatus(value);
                 SetValue(StatusProperty, value);
             }
@@ -104,11 +103,12 @@ namespace Jalnovel.WPF.Resources.Controls
 
         /// <summary>
         /// Runs when a binding or style changes the value, so the icons update even when the CLR
-        /// setter is bypassed.
+        /// setter is bypassed. Only the icons change here: a local value set from here would
+        /// replace the binding or hide the style.
         /// </summary>
         private static void OnStatusPropertyChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs changedEventArgs)
         {
-            (dependencyObject as StatusBox).Status = (StatusBoxStatusName) changedEventArgs.NewValue;
+            (dependencyObject as StatusBox).ChangeStatus((StatusBoxStatusName) changedEventArgs.NewValue);
         }
         #endregion
 
