@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Jalnovel.Apps.ToolTagManager.Models;
 using Jalnovel.Apps.ToolTagManager.Utils;
@@ -64,6 +65,22 @@ namespace Jalnovel.Tests
             Assert.Equal(tool.CreatedDate, readBack.CreatedDate);
             Assert.Equal(tool.LastServiced, readBack.LastServiced);
             Assert.Equal(tool.NextService, readBack.NextService);
+        }
+
+        [Fact]
+        public void PackedTextKeepsToItsBytesAndPairs()
+        {
+            // Four bytes hold two 11-bit pairs, so four characters and not five.
+            var bytes = new List<byte>();
+            TagByteGenerator.WritePackedText(bytes, "ABCDEFGH", 4);
+            Assert.Equal(4, bytes.Count);
+            Assert.Equal("ABCD", TagDecoder.ReadPackedText(bytes.ToArray()));
+
+            // A character outside the table packs as a space and leaves the pairs after it whole.
+            bytes.Clear();
+            TagByteGenerator.WritePackedText(bytes, "O'BRIEN", 11);
+            Assert.Equal(11, bytes.Count);
+            Assert.Equal("O BRIEN", TagDecoder.ReadPackedText(bytes.ToArray()));
         }
 
         [Fact]

@@ -154,9 +154,10 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
 
         public static void WritePackedText(List<byte> tagBytes, string text, int bytes)
         {
-            // The divisor is 11 bits per two characters, which is 5.5 bits each. Eleven bytes give
-            // 88 / 5.5 = 16 characters.
-            var totalcharacters = (int)((bytes * 8) / 5.5);
+            // Each pair of characters takes 11 bits, and a last single character takes 11 bits as
+            // well, so only whole pairs fit. Eleven bytes give 88 / 11 = 8 pairs, 16 characters;
+            // four bytes give 2 pairs, 4 characters.
+            var totalcharacters = (bytes * 8) / 11 * 2;
 
             if (!string.IsNullOrEmpty(text) && text.Length > totalcharacters)
             {
@@ -281,10 +282,9 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
 
         private static ushort EncodeCharacterPair(List<char> characters)
         {
-            // A character outside the table gives IndexOf = -1, which produces a wrong or wrapped
-            // ushort instead of an error.
-            var firstCharacterAsNumber = characterLookupTable.IndexOf(characters[0]);
-            var secondCharacterAsNumber = characters.Count == 1 ? 0 : characterLookupTable.IndexOf(characters[1]);
+            // A character outside the table is packed as a space, so the pair stays within 11 bits.
+            var firstCharacterAsNumber = Math.Max(0, characterLookupTable.IndexOf(characters[0]));
+            var secondCharacterAsNumber = characters.Count == 1 ? 0 : Math.Max(0, characterLookupTable.IndexOf(characters[1]));
 
             return (ushort)(firstCharacterAsNumber + (secondCharacterAsNumber * characterLookupTable.Length));
         }

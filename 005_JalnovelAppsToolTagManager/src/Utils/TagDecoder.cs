@@ -104,7 +104,12 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
             var div = value / characterLookupTable.Length;
 
             // The low part is the first character and the high part is the second. Values of 2025
-            // or more would index outside the table.
+            // or more, from blank or damaged memory, are no pair and read as two spaces.
+            if (div >= characterLookupTable.Length)
+            {
+                return "  ";
+            }
+
             return string.Empty + characterLookupTable[rem] + characterLookupTable[div];
         }
     }

@@ -260,7 +260,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 
 				UserName = "User: " + Identity.UserIdToken.Name;
 
-				// A new timer is created on every successful sign-in.
+				// A new timer is created on every successful sign-in, replacing the previous one.
 				SetupTokenTimer();
 			}
 		}
@@ -269,6 +269,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 		{
 			// TokenExpirationCheckMinutes is in minutes; 60000 turns it into the milliseconds
 			// Interval expects, so 5 minutes gives 300000.
+			_tokenTimer?.Dispose();
 			_tokenTimer = new System.Timers.Timer
 			{
 				Interval = 60000 * IdentityConstants.TokenExpirationCheckMinutes
@@ -310,7 +311,8 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 					// Restart launches a new process before Shutdown ends this one, so the user is
 					// sent back through the login flow.
 					System.Windows.Forms.Application.Restart();
-					Application.Current.Shutdown();
+					// The timer runs on a thread-pool thread, and Shutdown must run on the UI thread.
+					Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
 				}
 			}
 			else

@@ -789,8 +789,11 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         private void CopyTag()
         {
             // Clipboard.SetText throws on a null string, and TagId is null until a UID has been
-            // read.
-            Clipboard.SetText(TagId);
+            // read, so there is nothing to copy before that.
+            if (TagId != null)
+            {
+                Clipboard.SetText(TagId);
+            }
         }
 
         /// <summary>
@@ -901,8 +904,8 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
                 else
                 {
                     // Messages are joined one per line, with a trailing line break.
-                    // ErrorVisibility is not changed here.
                     this.ErrorText = string.Join("\r\n", this.toolTag.GetErrors().Select(t => t.ErrorMessage)) + "\r\n";
+                    this.ErrorVisibility = Visibility.Visible;
                 }
             }
             else
@@ -951,6 +954,8 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
                     // Clearing both fields makes the next detection take the first-bind path.
                     this.toolTag = null;
                     this.tagData = null;
+                    // The form then shows the neutral values instead of the removed tag's.
+                    this.AllPropetiesChanged();
                 }
             }
 

@@ -69,9 +69,9 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
             this.pageManager = pageManager ?? throw new ArgumentNullException(nameof(pageManager));
             this.tagManager = tagReaderContext ?? throw new ArgumentNullException(nameof(tagReaderContext));
-            // The subscription is dropped only when leaving through UploadTag or ViewTag, so a
-            // fresh instance created while an earlier one still listens would mean both receive
-            // card changes.
+            // The subscription is dropped only when leaving through UploadTag, ViewTag or
+            // LoadTools, so a fresh instance created while an earlier one still listens would mean
+            // both receive card changes.
             this.tagManager.CardChanged += this.TagManager_TagChanged;
 
             // Runs once here so the status boxes show the current reader and tag state before any
@@ -163,6 +163,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
             // initialized.
             if (isAuthenticated)
             {
+                this.tagManager.CardChanged -= this.TagManager_TagChanged;
                 this.pageManager.ShowLoaderPage();
             }
 

@@ -11,6 +11,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
     using System;
     using System.Collections.ObjectModel;
     using System.Data;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Threading.Tasks;
@@ -638,9 +639,9 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
             // A missing column or a null cell yields default(T): null for string, 0 for double.
             if (row.Table.Columns.Contains(columnName) && !row.IsNull(columnName))
             {
-                // A direct cast, so the cell must already hold exactly T; a numeric cell cast to
-                // string throws InvalidCastException.
-                result = (T)row[columnName];
+                // Converted, so a numeric cell gives its text for a string column; the underlying
+                // type is used for a nullable T.
+                result = (T)Convert.ChangeType(row[columnName], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
             }
 
             return result;
@@ -752,9 +753,9 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 
             try
             {
-                // FileMode.Open throws when the file is missing; only IOException is caught, so an
-                // access-denied error passes through.
-                fs = new FileStream(filePath, FileMode.Open);
+                // FileMode.Open throws when the file is missing. The file is only read, so a
+                // read-only file opens too.
+                fs = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             }
             catch (IOException ex)
             {
@@ -765,12 +766,12 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 
             try
             {
-                // The check is case-sensitive, so "TOOLS.XLS" is rejected as an invalid type.
-                if (filePath.EndsWith(".xls") || filePath.EndsWith(".xlsx"))
+                // The check ignores case, as the file dialog's filter does.
+                if (filePath.EndsWith(".xls", StringComparison.OrdinalIgnoreCase) || filePath.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
                 {
                     this.ProcessSpreadsheet(filePath, fs);
                 }
-                else if (filePath.EndsWith(".csv"))
+                else if (filePath.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 {
                     // ProcessCsv's false return is not passed on, so an empty CSV still reports
                     // success here.
