@@ -24,8 +24,8 @@ namespace Jalnovel.RFID.Driver
             DetectReader();
             DetectCard();
             ReadUID();
-            // The status task runs until KillTask cancels it; the other constructor never starts
-            // it, so KillTask would then hit a null token source.
+            // The status task runs until KillTask or Dispose cancels it; the other constructor
+            // never starts it.
             StartTask();
         }
 
@@ -226,8 +226,11 @@ namespace Jalnovel.RFID.Driver
                             CardType = CardTypeName.Mifare4k;
                         }
                     }
-                    // If the block read fails after authentication, CardType keeps its previous
-                    // value.
+                    else
+                    {
+                        // The type block cannot be read, so the card is not one this driver knows.
+                        CardType = CardTypeName.Other;
+                    }
                     return;
                 }
                 CardType = CardTypeName.Other;
@@ -242,6 +245,8 @@ namespace Jalnovel.RFID.Driver
         /// </summary>
         public void Dispose()
         {
+            // The status task, if started, stops before the context goes.
+            KillTask();
             // The reader mode is only switchable with a card present; otherwise it is left as it
             // is.
             if (CardDetected == true)
@@ -298,8 +303,8 @@ namespace Jalnovel.RFID.Driver
         public void KillTask()
         {
             // Cancellation is seen only after the pending status wait returns, which can take up
-            // to its 5-second timeout.
-            _cancellationTokenSource.Cancel();
+            // to its 5-second timeout. Without a started task there is nothing to cancel.
+            _cancellationTokenSource?.Cancel();
         }
 
         /// <summary>
@@ -416,7 +421,8 @@ namespace Jalnovel.RFID.Driver
             {
                 DetectReader();
             }
-            // Always reconnects, because a card can be swapped without the detected flag changing.
+            // Always checks the connection, because a card can be swapped without the detected
+            // flag changing.
             DetectCard();
             if (CardDetected)
             {
@@ -506,7 +512,7 @@ namespace Jalnovel.RFID.Driver
             // Does nothing without a card, so callers cannot tell that no keys were loaded.
             if (CardDetected)
             {
-                // LoadKey needs a connected card handle, so the card is reconnected first.
+                // LoadKey needs a connected card handle, so the connection is made sure of first.
                 ConnectCard();
                 ScardTransmitResult result = null;
                 // The slots used later: 0 default, 1 and 2 Jalnovel A and B, 3 and 4 CSCS sector 5

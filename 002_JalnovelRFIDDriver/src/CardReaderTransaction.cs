@@ -15,14 +15,29 @@ namespace Jalnovel.RFID.Driver
             // Muted before setup so the mode switch's card reset does not raise a change event to
             // listeners.
             _cardReaderContext.NotifyCardChanges = false;
-            _cardReaderContext.SetupContextAndReadCard(true);
+            try
+            {
+                _cardReaderContext.SetupContextAndReadCard(true);
+            }
+            catch
+            {
+                // A transaction that is never made is never disposed, so it is undone here.
+                Dispose();
+                throw;
+            }
         }
         public void Dispose()
         {
             // Restores default mode and drops the context; notifications come back even if
-            // ClearContext throws only when it completes, since an exception skips the next line.
-            _cardReaderContext.ClearContext();
-            _cardReaderContext.NotifyCardChanges = true;
+            // ClearContext throws.
+            try
+            {
+                _cardReaderContext.ClearContext();
+            }
+            finally
+            {
+                _cardReaderContext.NotifyCardChanges = true;
+            }
         }
     }
 }

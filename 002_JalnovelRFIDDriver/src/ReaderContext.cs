@@ -27,17 +27,22 @@ namespace Jalnovel.RFID.Driver
 
             set
             {
-                // ReaderMode is compared through the getter, so it reads the stored field and not
-                // the hardware.
-                if (CardDetected && ReaderMode != value)
+                // The status task keeps off the card state while the switch resets the card.
+                lock (_cardLock)
                 {
-                    ScardResult changeReaderResult = ChangeReaderMode(value);
-                    if (changeReaderResult.IsSuccess)
+                    // ReaderMode is compared through the getter, so it reads the stored field and
+                    // not the hardware.
+                    if (CardDetected && ReaderMode != value)
                     {
-                        _readerMode = value;
-                    }
-                    else {
-                        throw new Exception("Error changing reader mode: " + changeReaderResult.StatusCode.ToString());
+                        _modeChanges++;
+                        ScardResult changeReaderResult = ChangeReaderMode(value);
+                        if (changeReaderResult.IsSuccess)
+                        {
+                            _readerMode = value;
+                        }
+                        else {
+                            throw new Exception("Error changing reader mode: " + changeReaderResult.StatusCode.ToString());
+                        }
                     }
                 }
             }
@@ -200,39 +205,57 @@ namespace Jalnovel.RFID.Driver
             {
                 while (!string.IsNullOrEmpty(ReaderName))
                 {
-                    if (!ContextEstablished)
+                    HIDConstants.SCARD_READERSTATE cardState;
+                    int modeChanges;
+                    lock (_cardLock)
                     {
-                        EstablishContext();
+                        if (!ContextEstablished)
+                        {
+                            EstablishContext();
+                        }
+                        DetectCardState.RdrName = ReaderName;
+                        cardState = DetectCardState;
+                        modeChanges = _modeChanges;
                     }
-                    DetectCardState.RdrName = ReaderName;
                     // A 5-second timeout keeps the loop waking so cancellation and a lost context
-                    // are noticed.
-                    var ret = HIDApi.SCardGetStatusChange(_readerContextHandler, 5000, ref DetectCardState, 1);
+                    // are noticed. The wait runs on a copy, outside the lock, so a mode switch does
+                    // not wait for it.
+                    var ret = HIDApi.SCardGetStatusChange(_readerContextHandler, 5000, ref cardState, 1);
                     if (token.IsCancellationRequested)
                     {
                         return;
                     }
-                    DetectCardState.RdrCurrState = DetectCardState.RdrEventState;
-                    // A failed wait, including a timeout, re-runs reader detection, which ends the
-                    // loop if the reader is gone.
-                    if (ret != 0)
+                    lock (_cardLock)
                     {
-                        DetectReader();
-                    }
-                    else if (DetectCardState.ATRLength == 0)
-                    {
-                        ClearCardInfo();
-                        DetectReader();
-                    }
-                    else
-                    {
-                        DetectCard();
-                        ReadUID();
-                    }
-                    // Fires after every wake, timeouts included, not only on real card changes.
-                    if (NotifyCardChanges)
-                    {
-                        OnCardChanged(EventArgs.Empty);
+                        // A mode switch during the wait has followed the card itself, so what this
+                        // wait saw is out of date.
+                        if (modeChanges != _modeChanges)
+                        {
+                            continue;
+                        }
+                        DetectCardState = cardState;
+                        DetectCardState.RdrCurrState = DetectCardState.RdrEventState;
+                        // A failed wait, including a timeout, re-runs reader detection, which ends
+                        // the loop if the reader is gone.
+                        if (ret != 0)
+                        {
+                            DetectReader();
+                        }
+                        else if (DetectCardState.ATRLength == 0)
+                        {
+                            ClearCardInfo();
+                            DetectReader();
+                        }
+                        else
+                        {
+                            DetectCard();
+                            ReadUID();
+                        }
+                        // Fires after every wake, timeouts included, not only on real card changes.
+                        if (NotifyCardChanges)
+                        {
+                            OnCardChanged(EventArgs.Empty);
+                        }
                     }
                 }
             }
@@ -273,12 +296,16 @@ namespace Jalnovel.RFID.Driver
                     DetectCardState.RdrEventState = 0;
                     DetectCardState.RdrName = ReaderName;
                     uint ret = 1;
-                    // Waits with no timeout until the card shows an ATR again; if the card is
-                    // removed now, this blocks indefinitely.
+                    // Waits until the card shows an ATR again; a wait that fails or times out,
+                    // because the card or the reader has gone, ends it.
                     while (ret != 0 || DetectCardState.ATRLength == 0)
                     {
-                        ret = HIDApi.SCardGetStatusChange(_readerContextHandler, -1, ref DetectCardState, 1);
+                        ret = HIDApi.SCardGetStatusChange(_readerContextHandler, 5000, ref DetectCardState, 1);
                         DetectCardState.RdrCurrState = DetectCardState.RdrEventState;
+                        if (ret != 0)
+                        {
+                            break;
+                        }
                     }
 
                     DetectCard();
@@ -327,8 +354,12 @@ namespace Jalnovel.RFID.Driver
                     uint ret = 1;
                     while (ret != 0 || DetectCardState.ATRLength == 0)
                     {
-                        ret = HIDApi.SCardGetStatusChange(_readerContextHandler, -1, ref DetectCardState, 1);
+                        ret = HIDApi.SCardGetStatusChange(_readerContextHandler, 5000, ref DetectCardState, 1);
                         DetectCardState.RdrCurrState = DetectCardState.RdrEventState;
+                        if (ret != 0)
+                        {
+                            break;
+                        }
                     }
 
                     DetectCard();
@@ -344,6 +375,22 @@ namespace Jalnovel.RFID.Driver
         /// </summary>
         protected ScardResult ConnectCard()
         {
+            // A connection that still reaches the card is kept. One that does not, after the card
+            // was removed or reset, is closed before the new one, so connections do not pile up.
+            if (cardHandler != IntPtr.Zero)
+            {
+                var readerNameLength = 0;
+                var state = 0;
+                var protocol = 0;
+                var atr = new byte[36];
+                var atrLength = atr.Length;
+                if (HIDApi.SCardStatus(cardHandler, null, ref readerNameLength, ref state, ref protocol, ref atr, ref atrLength) == 0)
+                {
+                    return new ScardResult(0);
+                }
+                HIDApi.SCardDisconnect(cardHandler, HIDConstants.SCARD_LEAVE_CARD);
+                cardHandler = IntPtr.Zero;
+            }
             // Opens in shared mode so other applications can keep using the reader; 2 is the
             // preferred protocol mask.
             return new ScardResult(HIDApi.SCardConnect(_readerContextHandler, ReaderName, HIDConstants.SCARD_SHARE_SHARED, 2, ref cardHandler, ref _cardProtocol));
@@ -354,7 +401,7 @@ namespace Jalnovel.RFID.Driver
         protected void DisconnectCard()
         {
             // A zero handle means nothing was ever connected.
-            if (cardHandler.ToInt32() == 0)
+            if (cardHandler == IntPtr.Zero)
             {
                 return;
             }
@@ -415,7 +462,7 @@ namespace Jalnovel.RFID.Driver
         protected void ReleaseContext()
         {
             // A zero handle means no context was ever established.
-            if (_readerContextHandler.ToInt32() == 0)
+            if (_readerContextHandler == IntPtr.Zero)
             {
                 return;
             }
@@ -553,6 +600,8 @@ namespace Jalnovel.RFID.Driver
 
         }
         private IntPtr _cardProtocol = IntPtr.Zero;
+        private readonly object _cardLock = new object();
+        private int _modeChanges;
         private IntPtr _readerContextHandler = IntPtr.Zero;
         private ReaderModeName _readerMode = ReaderModeName.Unknown;
         private uint _resourceManagerScope = HIDConstants.SCARD_SCOPE_SYSTEM;

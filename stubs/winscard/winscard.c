@@ -13,7 +13,8 @@
  *                                          zeros, Mifare sector trailers with the transport keys)
  *
  * The file is read again at every call, so editing it puts a card on the reader or takes it off;
- * writes to the card are written back to it. Mifare blocks are read and written only after an
+ * writes to the card are written back to it. Each connect opens a connection of its own, at most 16
+ * at a time on a context as pcsc-lite allows; releasing the context closes its connections. Mifare blocks are read and written only after an
  * authentication with a key loaded into the reader that matches the sector trailer's key A or B.
  * A status-change wait with no timeout returns a timeout after one second, so that a caller that
  * has been cancelled can end.
@@ -32,6 +33,7 @@ typedef uint32_t DWORD;
 #define SCARD_S_SUCCESS 0x0
 #define SCARD_E_CANCELLED 0x80100002
 #define SCARD_E_INVALID_HANDLE 0x80100003
+#define SCARD_E_NO_MEMORY 0x80100006
 #define SCARD_E_INSUFFICIENT_BUFFER 0x80100008
 #define SCARD_E_UNKNOWN_READER 0x80100009
 #define SCARD_E_TIMEOUT 0x8010000A
@@ -52,6 +54,9 @@ typedef uint32_t DWORD;
 #define CARD_MIFARE1K 1
 #define CARD_ISO15693 2
 #define MAX_CONTEXTS 65536
+#define FIRST_HANDLE 0x100
+#define MAX_HANDLES 4096
+#define MAX_CONTEXT_HANDLES 16
 
 typedef struct
 {
@@ -83,6 +88,7 @@ static uint8_t keyLoaded[32];
 static int authenticatedSector = -1;
 static int nextContext = 1;
 static uint8_t contextState[MAX_CONTEXTS];
+static intptr_t handleContext[MAX_HANDLES];
 
 static int block_size(void) { return card == CARD_MIFARE1K ? 16 : 4; }
 static int block_count(void) { return card == CARD_MIFARE1K ? 64 : 28; }
@@ -234,6 +240,29 @@ static int context_valid(intptr_t context)
     return context > 0 && context < MAX_CONTEXTS && contextState[context] == 1;
 }
 
+static int handle_valid(intptr_t handle)
+{
+    return handle >= FIRST_HANDLE && handle < FIRST_HANDLE + MAX_HANDLES && handleContext[handle - FIRST_HANDLE] != 0;
+}
+
+/* Opens a connection on the context: a new handle, or 0 when the context holds its most. */
+static intptr_t open_handle(intptr_t context)
+{
+    int open = 0;
+    int free = -1;
+    for (int i = 0; i < MAX_HANDLES; i++)
+    {
+        open += handleContext[i] == context;
+        free = free < 0 && handleContext[i] == 0 ? i : free;
+    }
+    if (open >= MAX_CONTEXT_HANDLES || free < 0)
+    {
+        return 0;
+    }
+    handleContext[free] = context;
+    return FIRST_HANDLE + free;
+}
+
 DWORD SCardEstablishContext(DWORD scope, void *reserved1, void *reserved2, intptr_t *context)
 {
     pthread_mutex_lock(&lock);
@@ -255,6 +284,10 @@ DWORD SCardReleaseContext(intptr_t context)
     if (result == SCARD_S_SUCCESS)
     {
         contextState[context] = 2;
+        for (int i = 0; i < MAX_HANDLES; i++)
+        {
+            handleContext[i] = handleContext[i] == context ? 0 : handleContext[i];
+        }
     }
     pthread_mutex_unlock(&lock);
     return result;
@@ -310,9 +343,12 @@ DWORD SCardConnectA(intptr_t context, const char *readerName, DWORD shareMode, D
     {
         result = SCARD_E_NO_SMARTCARD;
     }
+    else if ((*cardHandle = open_handle(context)) == 0)
+    {
+        result = SCARD_E_NO_MEMORY;
+    }
     else
     {
-        *cardHandle = 0x100;
         *activeProtocol = 2;
     }
     pthread_mutex_unlock(&lock);
@@ -321,14 +357,21 @@ DWORD SCardConnectA(intptr_t context, const char *readerName, DWORD shareMode, D
 
 DWORD SCardDisconnect(intptr_t cardHandle, DWORD disposition)
 {
-    return cardHandle == 0x100 ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
+    pthread_mutex_lock(&lock);
+    DWORD result = handle_valid(cardHandle) ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
+    if (result == SCARD_S_SUCCESS)
+    {
+        handleContext[cardHandle - FIRST_HANDLE] = 0;
+    }
+    pthread_mutex_unlock(&lock);
+    return result;
 }
 
 DWORD SCardStatusA(intptr_t cardHandle, const char *readerName, int32_t *readerLength, int32_t *state, int32_t *protocol, uint8_t *atr, int32_t *atrLength)
 {
     pthread_mutex_lock(&lock);
     load();
-    DWORD result = cardHandle != 0x100 ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
+    DWORD result = !handle_valid(cardHandle) ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
     if (result == SCARD_S_SUCCESS)
     {
         *readerLength = (int32_t)strlen(reader) + 1;
@@ -470,7 +513,7 @@ DWORD SCardTransmit(intptr_t cardHandle, IO_REQUEST *sendPci, const uint8_t *sen
     int modified = 0;
     pthread_mutex_lock(&lock);
     load();
-    DWORD result = cardHandle != 0x100 ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
+    DWORD result = !handle_valid(cardHandle) ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
     if (result == SCARD_S_SUCCESS)
     {
         if (sendLength < 5 || send[0] != 0xFF)
@@ -538,7 +581,7 @@ DWORD SCardControl(intptr_t cardHandle, DWORD controlCode, const uint8_t *in, in
 {
     pthread_mutex_lock(&lock);
     load();
-    DWORD result = cardHandle != 0x100 ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
+    DWORD result = !handle_valid(cardHandle) ? SCARD_E_INVALID_HANDLE : has_card() ? SCARD_S_SUCCESS : SCARD_W_REMOVED_CARD;
     if (result == SCARD_S_SUCCESS)
     {
         if (strcmp(reader, READER_5X21) != 0 || controlCode != 0x00313234 || inLength < 5 || in[0] != 0x04)

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Jalnovel.RFID.Driver;
 using Jalnovel.RFID.Driver.Models;
 using Xunit;
@@ -11,6 +13,35 @@ namespace Jalnovel.Tests
     /// </summary>
     public class CardReaderTests
     {
+        /// <summary>
+        /// A context whose setup fails, as when the reader goes while the transaction starts.
+        /// </summary>
+        private class FailingContext : ICardReaderContext
+        {
+            public event EventHandler CardChanged { add { } remove { } }
+
+            public bool ContextEstablished => true;
+
+            public bool NotifyCardChanges { get; set; } = true;
+
+            public bool ReaderDetected => true;
+
+            public string ReaderName => StandIn.Reader5x21;
+
+            public bool Cleared { get; private set; }
+
+            public ScardTransmitResult ReadUID() => new ScardTransmitResult(0);
+
+            public void ClearContext() => this.Cleared = true;
+
+            public void SetupContextAndReadCard(bool mifareEmulationRequired = false) => throw new ApplicationException("Reader gone");
+        }
+
+        private static void PutBlankCard()
+        {
+            StandIn.PutOnReader("reader=" + StandIn.Reader5x21, "card=mifare1k", "uid=04A1B2C3", "atr=01");
+        }
+
         private static CardTypeName DetectType(params string[] blocks)
         {
             var lines = new[] { "reader=" + StandIn.Reader5x21, "card=mifare1k", "uid=04A1B2C3", "atr=01" };
@@ -34,7 +65,7 @@ namespace Jalnovel.Tests
         [Fact]
         public void WritesABlockAndReadsItBack()
         {
-            StandIn.PutOnReader("reader=" + StandIn.Reader5x21, "card=mifare1k", "uid=04A1B2C3", "atr=01");
+            PutBlankCard();
             var context = new CardReaderContext(false);
             using (new CardReaderTransaction(context))
             {
@@ -65,6 +96,62 @@ namespace Jalnovel.Tests
                 var exception = Assert.Throws<ApplicationException>(() => context.ReadBlock(4, 0));
                 Assert.Equal("No card detected", exception.Message);
             }
+        }
+    
+        [Fact]
+        public void ATransactionThatCannotStartIsUndone()
+        {
+            var context = new FailingContext();
+
+            Assert.Throws<ApplicationException>(() => new CardReaderTransaction(context));
+
+            Assert.True(context.NotifyCardChanges);
+            Assert.True(context.Cleared);
+        }
+
+        [Fact]
+        public void CheckingTheCardAgainKeepsOneConnection()
+        {
+            PutBlankCard();
+            var context = new CardReaderContext(false);
+
+            // The stand-in, as pcsc-lite, holds at most 16 connections on a context.
+            for (var i = 0; i < 20; i++)
+            {
+                context.DetectCard();
+            }
+
+            Assert.True(context.CardDetected);
+            context.Dispose();
+        }
+
+        [Fact]
+        public void ACardTakenOffBeforeAModeSwitchEndsItWithAnError()
+        {
+            PutBlankCard();
+            var context = new CardReaderContext(false);
+            StandIn.PutOnReader("reader=" + StandIn.Reader5x21, "card=none");
+
+            var modeSwitch = Task.Run(() => context.ReaderMode = ReaderModeName.Default);
+
+            Assert.True(((IAsyncResult)modeSwitch).AsyncWaitHandle.WaitOne(15000));
+            Assert.True(modeSwitch.IsFaulted);
+            Assert.False(context.CardDetected);
+        }
+
+        [Fact]
+        public void DisposingStopsTheStatusTask()
+        {
+            PutBlankCard();
+            var context = new CardReaderContext();
+            var changes = 0;
+            context.CardChanged += (sender, e) => Interlocked.Increment(ref changes);
+
+            context.Dispose();
+            var changesAtDispose = Volatile.Read(ref changes);
+            Thread.Sleep(1000);
+
+            Assert.Equal(changesAtDispose, Volatile.Read(ref changes));
         }
     }
 }
