@@ -97,21 +97,12 @@ namespace Jalnovel.RFID.Driver
             var sLength = sendBuffer.Length;
             var rBuffer = new byte[0xFF];
             var rLength = 0xFF;
-            uint retCode;
-            try
+            var retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBuffer, sLength, ref rIoRequest, rBuffer, ref rLength);
+            // A transport success with a status word other than 90 00 is reported as the
+            // generic error, so callers only see IsSuccess when the card accepted the command.
+            if (retCode == 0 && TransmitIsValid(rBuffer, rLength) == false)
             {
-                retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBuffer, sLength, ref rIoRequest, rBuffer, ref rLength);
-                // A transport success with a status word other than 90 00 is reported as the
-                // generic error, so callers only see IsSuccess when the card accepted the command.
-                if (retCode == 0 && TransmitIsValid(rBuffer, rLength) == false)
-                {
-                    retCode = JalnovelGenericErrorCode;
-                }
-            }
-            catch (Exception e)
-            {
-                string msg = e.Message;
-                throw;
+                retCode = JalnovelGenericErrorCode;
             }
             var resultTransmit = new ScardTransmitResult(retCode)
             {
@@ -174,7 +165,7 @@ namespace Jalnovel.RFID.Driver
                     }
                     if (extendAtr == 0x14)
                     {
-                        CardType = CardTypeName.Iso15963;
+                        CardType = CardTypeName.Iso15693;
                         return;
                     }
                     // A UID of 14 hex characters is a 7-byte serial number.
@@ -199,9 +190,8 @@ namespace Jalnovel.RFID.Driver
                 result = AuthenticateBlock(20, 0x60, 1);
                 if (result.IsSuccess)
                 {
-                    // ReadBlock reloads all keys and authenticates again; the key type argument of
-                    // 96 is 0x60, Key A.
-                    result = ReadBlock(20, 1, 96);
+                    // ReadBlock reloads all keys and authenticates again, with Key A.
+                    result = ReadBlock(20, 1, 0x60);
                     if (result.IsSuccess)
                     {
                         // Byte 15 of block 20 encodes the type: 0 is CSCS, and 1 and 2 map
@@ -285,16 +275,7 @@ namespace Jalnovel.RFID.Driver
                 var atr = new byte[32];
                 var status = 0;
                 var protocol = DWProtocol;
-                uint retCode = 0;
-                try
-                {
-                    retCode = HIDApi.SCardStatus(cardHandler, ReaderName, ref readerNameLength, ref status, ref protocol, ref atr, ref atrLength);
-                }
-                catch (Exception e)
-                {
-                    string msg = e.Message;
-                    throw;
-                }
+                var retCode = HIDApi.SCardStatus(cardHandler, ReaderName, ref readerNameLength, ref status, ref protocol, ref atr, ref atrLength);
                 return new ScardResult(retCode);
             }
             return new ScardResult(6); // INVALID_HANDLE
@@ -337,16 +318,7 @@ namespace Jalnovel.RFID.Driver
             sendBuffer.CopyTo(sendBufferAdjustedSize, 0);
             var rBuffer = new byte[0xFF];
             var rLength = 0xFF;
-            uint retCode;
-            try
-            {
-                retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBufferAdjustedSize, sLength, ref rIoRequest, rBuffer, ref rLength);
-            }
-            catch (Exception e)
-            {
-                string msg = e.Message;
-                throw;
-            }
+            var retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBufferAdjustedSize, sLength, ref rIoRequest, rBuffer, ref rLength);
             // Reads the status word from the end of the response; a zero-length reply would index
             // before the array.
             var sw1 = rBuffer[rLength - 2];
@@ -483,19 +455,10 @@ namespace Jalnovel.RFID.Driver
             var sLength = sendBuffer.Length;
             var rBuffer = new byte[0xFF];
             var rLength = 0xFF;
-            uint retCode;
-            try
+            var retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBuffer, sLength, ref rIoRequest, rBuffer, ref rLength);
+            if (retCode == 0 && TransmitIsValid(rBuffer, rLength) == false)
             {
-                retCode = HIDApi.SCardTransmit(cardHandler, ref sIoRequest, sendBuffer, sLength, ref rIoRequest, rBuffer, ref rLength);
-                if (retCode == 0 && TransmitIsValid(rBuffer, rLength) == false)
-                {
-                    retCode = JalnovelGenericErrorCode;
-                }
-            }
-            catch (Exception e)
-            {
-                string msg = e.Message;
-                throw;
+                retCode = JalnovelGenericErrorCode;
             }
             var result = new ScardTransmitResult(retCode)
             {
@@ -514,10 +477,9 @@ namespace Jalnovel.RFID.Driver
             {
                 // LoadKey needs a connected card handle, so the connection is made sure of first.
                 ConnectCard();
-                ScardTransmitResult result = null;
                 // The slots used later: 0 default, 1 and 2 Jalnovel A and B, 3 and 4 CSCS sector 5
                 // A and B; DetectCardType and GetKeySlot depend on this layout.
-                result = LoadKey(HIDConstants.KEY_DEFAULT, 0);
+                var result = LoadKey(HIDConstants.KEY_DEFAULT, 0);
                 if (!result.IsSuccess)
                 {
                     throw new Exception("Error loading default key: " + TranslateErrorCode(result));

@@ -98,9 +98,8 @@ namespace Jalnovel.RFID.Driver
             {
                 EstablishContext();
             }
-            // The return value is ignored; the ReaderNames property it sets is what is checked
-            // below.
-            var readers = GetReaderNames();
+            // GetReaderNames sets ReaderNames, which is checked below.
+            GetReaderNames();
             if (ReaderNames != null)
             {
                 // The 5x21 wins when both readers are attached.
@@ -391,9 +390,9 @@ namespace Jalnovel.RFID.Driver
                 HIDApi.SCardDisconnect(cardHandler, HIDConstants.SCARD_LEAVE_CARD);
                 cardHandler = IntPtr.Zero;
             }
-            // Opens in shared mode so other applications can keep using the reader; 2 is the
-            // preferred protocol mask.
-            return new ScardResult(HIDApi.SCardConnect(_readerContextHandler, ReaderName, HIDConstants.SCARD_SHARE_SHARED, 2, ref cardHandler, ref _cardProtocol));
+            // Opens in shared mode so other applications can keep using the reader; T1 is the
+            // preferred protocol.
+            return new ScardResult(HIDApi.SCardConnect(_readerContextHandler, ReaderName, HIDConstants.SCARD_SHARE_SHARED, HIDConstants.SCARD_PROTOCOL_T1, ref cardHandler, ref _cardProtocol));
         }
         /// <summary>
         /// This method disconnects the program from the card.
@@ -416,16 +415,7 @@ namespace Jalnovel.RFID.Driver
         /// </summary>
         protected void EstablishContext()
         {
-            uint retCode;
-            try
-            {
-                retCode = HIDApi.SCardEstablishContext(_resourceManagerScope, IntPtr.Zero, IntPtr.Zero, out _readerContextHandler);
-            }
-            catch (Exception e)
-            {
-                string msg = e.Message;
-                throw;
-            }
+            var retCode = HIDApi.SCardEstablishContext(_resourceManagerScope, IntPtr.Zero, IntPtr.Zero, out _readerContextHandler);
             ContextEstablished = retCode == 0;
             // Resetting the tracked states makes the first status wait report the current state at
             // once.
@@ -558,38 +548,30 @@ namespace Jalnovel.RFID.Driver
             var pmszReaders = new byte[1] { 0 };
             uint pcchReaders = 0;
             uint retCode = 0;
-            try
+            //get required buffer size
+            retCode = HIDApi.SCardListReaders(_readerContextHandler, pmsz, pmszReaders, ref pcchReaders);
+            // The first call, with a one-byte buffer, only asks for the needed size in
+            // characters.
+            if (retCode == 0 && pcchReaders > 0)
             {
-                //get required buffer size
+                // replace with adequately sized buffer
+                pmszReaders = new byte[pcchReaders];
+                // fill buffer with reader names
                 retCode = HIDApi.SCardListReaders(_readerContextHandler, pmsz, pmszReaders, ref pcchReaders);
-                // The first call, with a one-byte buffer, only asks for the needed size in
-                // characters.
-                if (retCode == 0 && pcchReaders > 0)
+                // The reply is a multi-string of null-separated names ending in a double null;
+                // trimming the nulls first stops an empty entry at the end.
+                var fields = Encoding.ASCII.GetString(pmszReaders).Trim((char)0).Split((char)0);
+                if (fields != null && fields.Count() > 0)
                 {
-                    // replace with adequately sized buffer
-                    pmszReaders = new byte[pcchReaders];
-                    // fill buffer with reader names
-                    retCode = HIDApi.SCardListReaders(_readerContextHandler, pmsz, pmszReaders, ref pcchReaders);
-                    // The reply is a multi-string of null-separated names ending in a double null;
-                    // trimming the nulls first stops an empty entry at the end.
-                    var fields = Encoding.ASCII.GetString(pmszReaders).Trim((char)0).Split((char)0);
-                    if (fields != null && fields.Count() > 0)
+                    ReaderNames = fields.Select(r => r.Trim((char)0).Trim()).ToList();
+                    return new ScardReadersResult()
                     {
-                        ReaderNames = fields.Select(r => r.Trim((char)0).Trim()).ToList();
-                        return new ScardReadersResult()
-                        {
-                            StatusCode = retCode,
-                            IsSuccess = true,
-                            ReaderNames = ReaderNames
-                        };
-                    }
+                        StatusCode = retCode,
+                        IsSuccess = true,
+                        ReaderNames = ReaderNames
+                    };
                 }
             }
-            catch (Exception e)
-            {
-                string msg = e.Message;
-                throw;
-            } 
             ReaderNames = null;
             return new ScardReadersResult()
             {

@@ -12,7 +12,7 @@ namespace Jalnovel.RFID.Driver.Models
         Blank = 3,
         CSCS = 4,
         CSCSID = 5,
-        Iso15963 = 6,
+        Iso15693 = 6,
         MifareGenuineID = 7,
         Other = 8,
     }
