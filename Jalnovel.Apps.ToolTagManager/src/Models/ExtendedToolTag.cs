@@ -52,9 +52,7 @@ namespace Jalnovel.Apps.ToolTagManager.Models
 
             ToolId = apiModel.CustomerToolId;
             Dose = (float)apiModel.VibrationLevel;
-            VibrationCorrectionFactor = (float?)(apiModel.VibrationCorrectionFactor != null
-                ? apiModel.VibrationCorrectionFactor
-                : null);
+            VibrationCorrectionFactor = (float?)apiModel.VibrationCorrectionFactor;
             ToolDescription = apiModel.Name;
             ToolManufacturer = apiModel.Manufacturer;
             ToolModel = apiModel.Model;

@@ -136,11 +136,6 @@ namespace Jalnovel.Apps.ToolTagManager.Service
                 catch (HttpRequestException hre)
                 {
                     _logger.Error("An exception has occurred: " + hre.ToString());
-                    var message = hre.Message;
-                    if (hre.InnerException != null)
-                    {
-                        message = message + " - " + hre.InnerException.Message;
-                    }
 
                     // Only a generic message reaches the user; the full exception goes to the log.
                     this.OnRaiseError(new ApiErrorEventArgs("There was a problem retrieving the Customer information"));
@@ -241,11 +236,6 @@ namespace Jalnovel.Apps.ToolTagManager.Service
                     catch (HttpRequestException hre)
                     {
                         _logger.Error("An exception has occurred: " + hre.ToString());
-                        var message = hre.Message;
-                        if (hre.InnerException != null)
-                        {
-                            message = message + " - " + hre.InnerException.Message;
-                        }
 
                         this.OnRaiseError(new ApiErrorEventArgs("There was a problem retrieving the Manufacturer informationd"));
                     }
@@ -279,11 +269,6 @@ namespace Jalnovel.Apps.ToolTagManager.Service
                 catch (HttpRequestException hre)
                 {
                     _logger.Error($"An HttpRequestException exception has occurred fetching Resellers: {hre}");
-                    var message = hre.Message;
-                    if (hre.InnerException != null)
-                    {
-                        message = message + " - " + hre.InnerException.Message;
-                    }
 
                     this.OnRaiseError(new ApiErrorEventArgs("There was a problem retrieving the Resellers information"));
                     ResellerID = 0;
@@ -346,11 +331,6 @@ namespace Jalnovel.Apps.ToolTagManager.Service
                     catch (HttpRequestException hre)
                     {
                         _logger.Error("An exception has occurred: " + hre.ToString());
-                        var message = hre.Message;
-                        if (hre.InnerException != null)
-                        {
-                            message = message + " - " + hre.InnerException.Message;
-                        }
 
                         this.OnRaiseError(new ApiErrorEventArgs("There was a problem retrieving the Tool information"));
                     }

@@ -295,7 +295,6 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
             // 8-bit bytes. The last byte is zero-filled at the end.
             var total = (binaryChars.Count + 7) / 8;
             var result = new List<int>();
-            int intToReturn = 0;
             for (int j = 0; j < total; j++)
             {
                 var charString = string.Empty;
@@ -313,7 +312,6 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
 
                 var toadd = Convert.ToInt32(charString, 2);
                 result.Add(toadd);
-                intToReturn++;
             }
 
             return result;

@@ -61,7 +61,7 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
                 var zonetype = (byte)tag.ZoneType;
                 if (tag.Latitude != null && tag.Longitude != null)
                 {
-                    zonetype = ((byte)(zonetype | 0x80));
+                    zonetype = (byte)(zonetype | 0x80);
                 }
 
                 tagBytes.Add(zonetype);
@@ -121,28 +121,28 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
                 tag.LastServiced = (System.DateTime)TagDecoder.ReadDateTime(buffer);
                 binaryreader.Read(buffer, 0, 4);
                 tag.NextService = (System.DateTime)TagDecoder.ReadDateTime(buffer);
-                tag.NoiseLevel = (int)(binaryreader.ReadInt32());
-                tag.NoiseSource = (short)(binaryreader.ReadInt16());
-                tag.Sensitivity = (short)(binaryreader.ReadInt16());
-                tag.Weight = (int)(binaryreader.ReadInt32());
+                tag.NoiseLevel = binaryreader.ReadInt32();
+                tag.NoiseSource = binaryreader.ReadInt16();
+                tag.Sensitivity = binaryreader.ReadInt16();
+                tag.Weight = binaryreader.ReadInt32();
             }
             else
             {
-                var placeholder = binaryreader.ReadByte();
+                var zoneType = binaryreader.ReadByte();
                 // The zone type is restored with the geo flag bit cleared.
-                tag.ZoneType = (SafeZoneTypeName)(byte)(placeholder & (~0x80));
-                var hasGeoLocation = (placeholder & 0x80) != 0;
+                tag.ZoneType = (SafeZoneTypeName)(zoneType & ~0x80);
+                var hasGeoLocation = (zoneType & 0x80) != 0;
 
                 buffer = new byte[32];
                 binaryreader.Read(buffer, 0, 32);
                 tag.Location = TagDecoder.ReadText(buffer);
-                tag.MinutesValid = (int)binaryreader.ReadUInt16();
+                tag.MinutesValid = binaryreader.ReadUInt16();
                 // Without the flag, Latitude and Longitude keep whatever values the tag object
                 // already had.
                 if (hasGeoLocation)
                 {
-                    tag.Latitude = (float)binaryreader.ReadSingle();
-                    tag.Longitude = (float)binaryreader.ReadSingle();
+                    tag.Latitude = binaryreader.ReadSingle();
+                    tag.Longitude = binaryreader.ReadSingle();
                 }
             }
         }        

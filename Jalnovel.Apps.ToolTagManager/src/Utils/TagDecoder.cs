@@ -27,12 +27,12 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
         /// </summary>
         public static DateTime? ReadDateTime(byte[] bytes)
         {
-            var value = (ulong)BitConverter.ToUInt32(bytes, 0);
+            var value = BitConverter.ToUInt32(bytes, 0);
             int seconds = (int)(value & 0x3f);
-            int miuntes = (int)((value >> 6) & 0x3f);
+            int minutes = (int)((value >> 6) & 0x3f);
             int hours = (int)((value >> 12) & 0x1f);
             int days = (int)((value >> 17) & 0x7FFF);
-            return dateBase.Add(new TimeSpan(days, hours, miuntes, seconds));
+            return dateBase.Add(new TimeSpan(days, hours, minutes, seconds));
         }
 
         public static string ReadText(byte[] data)
@@ -83,7 +83,7 @@ namespace Jalnovel.Apps.ToolTagManager.Utils
 
         private static ushort Convert11BitUShort(List<bool> bitArray, int startOffset)
         {
-            ushort val = (ushort)0;
+            ushort val = 0;
             for (int i = 0; i < 11; i++)
             {
                 val = (ushort)(val << 1);

@@ -748,7 +748,6 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
                 {
                     // The full exception goes to the log; the window shows only a generic title.
                     this._logger.Error("An exception has occurred: " + ex.ToString());
-                    var ErrorMsg = ex.Message;
                     var msg = new MessageWindow("ERROR", "Error reading the tag", String.Empty, MessageType.Error);
                     msg.Show();
                 }
@@ -778,7 +777,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 
             // Needed because toolTag may have been replaced or repopulated without going through
             // the property setters, so no change notifications were raised.
-            this.AllPropetiesChanged();
+            this.AllPropertiesChanged();
         }
 
         private void Cancel()
@@ -841,15 +840,15 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
             var y = 0;
             for (int x = 0; x < 8; x++)
             {
-                var StrValue = hexString.Substring(y, 2);
-                resultArray[x] = Convert.ToByte(StrValue, 16);
+                var hexByte = hexString.Substring(y, 2);
+                resultArray[x] = Convert.ToByte(hexByte, 16);
                 y += 2;
             }
 
             // BitArray numbers bits from the least significant bit of each byte. Index 36 is
             // therefore bit 4 of byte 4 (36 / 8 = 4, 36 % 8 = 4).
-            BitArray x1 = new BitArray(resultArray);
-            return x1[36];
+            BitArray uidBits = new BitArray(resultArray);
+            return uidBits[36];
         }
 
         private void TagManager_TagChanged(object sender, EventArgs e)
@@ -863,8 +862,8 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
         {
             // Each validation result names its members. The full list is passed on so every flag
             // is recomputed together.
-            var t = this.toolTag.GetErrors().Select(err => err.MemberNames).ToList();
-            this.UpdateValidationDisplay(t);
+            var errors = this.toolTag.GetErrors().Select(err => err.MemberNames).ToList();
+            this.UpdateValidationDisplay(errors);
         }
 
         private void Update()
@@ -955,7 +954,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
                     this.toolTag = null;
                     this.tagData = null;
                     // The form then shows the neutral values instead of the removed tag's.
-                    this.AllPropetiesChanged();
+                    this.AllPropertiesChanged();
                 }
             }
 

@@ -573,8 +573,7 @@ namespace Jalnovel.Apps.ToolTagManager.ViewModels
 
             if (result.HasValue && result.Value)
             {
-                var dlgFilePath = dlg.FileName;
-                this.TryProcessFile(dlgFilePath);
+                this.TryProcessFile(dlg.FileName);
             }
         }
 

@@ -17,7 +17,7 @@ namespace Jalnovel.WPF.Core.ViewModels
         /// <summary>
         /// An empty property name tells WPF bindings that every property of this object changed.
         /// </summary>
-        protected void AllPropetiesChanged()
+        protected void AllPropertiesChanged()
         {
             this.NotifyPropertyChanged(string.Empty);
         }
