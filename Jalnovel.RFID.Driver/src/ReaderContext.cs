@@ -70,7 +70,6 @@ namespace Jalnovel.RFID.Driver
         /// <summary>
         /// This method verifies if a card is present on the reader by connecting to it.
         /// </summary>
-
         public void DetectCard()
         {
             // Does nothing without context or reader, leaving CardDetected at its previous value.

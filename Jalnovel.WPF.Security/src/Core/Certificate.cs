@@ -9,7 +9,6 @@ namespace Jalnovel.WPF.Security.Core
     public static class Certificate
     {
         /// <summary>
-
         /// Disables the server certificate validation
         /// </summary>
         [Conditional("DEBUG")]

@@ -6,7 +6,6 @@ namespace Jalnovel.WPF.Security.Core
     /// <summary>
     /// Specifies the parameters required for authentication
     /// </summary>
-
     public static class IdentityConstants
     {
         /// <summary>
@@ -37,12 +36,9 @@ namespace Jalnovel.WPF.Security.Core
         /// <summary>
         /// Specifies the token revocation endpoint
         /// </summary>
-
-
         static public string TokenRevocationEndpoint { get; } = $"{IdentityConstants.BaseAddress}/connect/revocation";
         /// <summary>
         /// Specifies the WEB API endpoint
-
         /// </summary>
         static public string JalnovelWebApi { get; } = System.Configuration.ConfigurationManager.AppSettings["JalnovelApiUrl"];
         /// <summary>
@@ -60,7 +56,6 @@ namespace Jalnovel.WPF.Security.Core
         /// <summary>
         /// Specifies the token expiration check minutes
         /// </summary>
-
         static public int TokenExpirationCheckMinutes { get; } = Convert.ToInt32(ConfigurationManager.AppSettings["TokenExpirationCheckMinutes"]);
     }
 }

@@ -31,7 +31,7 @@ namespace Jalnovel.WPF.Security.Models
                 return false;
 
             var receivedIdToken = GetIdToken(response.IdentityToken);
-            if (receivedIdToken == null || !string.Equals(receivedIdToken.NOnce, nonce, StringComparison.Ordinal))
+            if (receivedIdToken == null || !string.Equals(receivedIdToken.Nonce, nonce, StringComparison.Ordinal))
                 return false;
 
             RefreshTokenCode = response.Code;
@@ -122,7 +122,7 @@ namespace Jalnovel.WPF.Security.Models
                 Issued = GetLocalTimeFromTokenTime((long)claims["iat"]),
                 Issuer = claims["iss"].ToString(),
                 Name = claims["sub"].ToString(),
-                NOnce = claims["nonce"] == null ? null : claims["nonce"].ToString(),
+                Nonce = claims["nonce"] == null ? null : claims["nonce"].ToString(),
                 NotBefore = GetLocalTimeFromTokenTime((long)claims["nbf"]),
                 Subject = claims["sub"].ToString(),
                 Username = claims["sub"].ToString()

@@ -4,10 +4,8 @@ using System.Collections.Generic;
 namespace Jalnovel.WPF.Security.Models
 {
     /// <summary>
-
     /// The model representation of user's access token
     /// </summary>
-
     public class UserAccessToken
     {
         /// <summary>

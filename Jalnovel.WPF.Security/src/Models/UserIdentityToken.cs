@@ -4,14 +4,13 @@ namespace Jalnovel.WPF.Security.Models
 {
     /// <summary>
     /// The model representation of user's identity token
-
     /// </summary>
     public class UserIdentityToken
     {
         /// <summary>
-        /// Gets/ sets the NOnce
+        /// Gets/ sets the nonce
         /// </summary>
-        public string NOnce { get; set; }
+        public string Nonce { get; set; }
         /// <summary>
         /// Gets/ sets the issued date
         /// </summary>
@@ -26,16 +25,13 @@ namespace Jalnovel.WPF.Security.Models
         public string CHash { get; set; }
         /// <summary>
         /// Gets/ sets the identification for the user
-
         /// </summary>
         public string Subject { get; set; }
         /// <summary>
         /// Gets/ sets the authorization method
-
         /// </summary>
         public string[] AuthorizationMethod { get; set; }
         /// <summary>
-
         /// Gets/ sets the id provider
         /// </summary>
         public string IDProvider { get; set; }
@@ -49,7 +45,7 @@ namespace Jalnovel.WPF.Security.Models
         public string Name { get; set; }
 
         /// <summary>
-        /// Gets/ sets the id iissuer information
+        /// Gets/ sets the id issuer information
         /// </summary>
         public string Issuer { get; set; }
         /// <summary>
